@@ -1,0 +1,122 @@
+// The members of MainForm's nested helpers.
+public sealed partial class MainForm
+{
+    private static bool DomainMatches(LogonCredentials credential, string value)
+    {
+        return credential.Domain.Trim().ToLower() == value.Trim().ToLower();
+    }
+
+    private sealed partial class HostFilter
+    {
+        public bool MatchesHost(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Host);
+        }
+
+        public bool MatchesHostFirst(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Host);
+        }
+    }
+
+    private sealed partial class ComputerFilter
+    {
+        public bool MatchesComputer(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.ComputerName);
+        }
+
+        public bool MatchesComputerFirst(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.ComputerName);
+        }
+    }
+
+    private sealed partial class ServerFilter
+    {
+        public bool MatchesServer(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Server);
+        }
+
+        public bool MatchesServerFirst(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Server);
+        }
+    }
+
+    private sealed partial class ServerSearch
+    {
+        public bool MatchesServer(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Server);
+        }
+
+        public bool MatchesServerFirst(LogonCredentials credential)
+        {
+            return DomainMatches(credential, this.Server);
+        }
+    }
+
+    private sealed partial class ListItemBuilder
+    {
+        public void AddItem()
+        {
+            this.Owner.sessionList.Items.Add(this.Item);
+        }
+    }
+
+    private sealed partial class ScanState
+    {
+        public void ScanServer(string name)
+        {
+            ScanItem item = new ScanItem();
+            item.Parent = this;
+            item.Name = name;
+            try
+            {
+                this.Owner.QuerySessions(this.Owner.currentServer, true);
+                lock (this.Results)
+                {
+                    this.Results.Add(item.Name);
+                }
+            }
+            catch (System.Exception error)
+            {
+                this.Errors.Enqueue(error);
+            }
+            this.Owner.BeginInvoke(new System.Action(() => item.Parent.Owner.progressBar.PerformStep()));
+        }
+    }
+
+    private sealed partial class WmiQueryState
+    {
+        public void ScanProcess(System.Management.ManagementObject process)
+        {
+            WmiItem item = new WmiItem();
+            item.Parent = this;
+            item.Name = process["Name"].ToString();
+            try
+            {
+                bool firstSeen;
+                lock (this.Names)
+                {
+                    firstSeen = !this.Names.Contains(item.Name);
+                    if (firstSeen)
+                    {
+                        this.Names.Add(item.Name);
+                    }
+                }
+                if (firstSeen)
+                {
+                    this.Owner.QuerySessions(this.Owner.currentServer, true);
+                }
+            }
+            catch (System.Exception error)
+            {
+                this.Errors.Enqueue(error);
+            }
+            this.Owner.BeginInvoke(new System.Action(() => item.Parent.Owner.progressBar.PerformStep()));
+        }
+    }
+}
