@@ -925,7 +925,7 @@ public sealed partial class MainForm : Form
         {
             using (writer = new StreamWriter(logFilePath, true))
             {
-                writer.Write(string.Format("{0} {1}", System.DateTime.Now, message));
+                writer.WriteLine(string.Format("{0} {1}", System.DateTime.Now, message));
             }
         }
         catch (System.Exception)
@@ -935,7 +935,7 @@ public sealed partial class MainForm : Form
             System.Threading.Thread.Sleep(delay);
             using (writer = new StreamWriter(logFilePath, true))
             {
-                writer.Write(message);
+                writer.WriteLine(message);
             }
 
         }
