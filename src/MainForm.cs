@@ -109,7 +109,7 @@ public sealed partial class MainForm : Form
                     if (this.currentServer.Contains("."))
                     {
                         hostFilter.Host = this.currentServer.Substring(this.currentServer.IndexOf(".") + 1);
-                        hostFilter.Host = hostFilter.Host.Substring(0, hostFilter.Host.IndexOf("."));
+                        hostFilter.Host = hostFilter.Host.Split('.')[0];
                     }
                     if (MainForm.credentials.Where(hostFilter.MatchesHost).Count() > 0)
                     {
@@ -232,7 +232,7 @@ public sealed partial class MainForm : Form
                                 {
                                     ComputerFilter computerFilter = new ComputerFilter();
                                     computerFilter.ComputerName = server.Substring(server.IndexOf(".") + 1);
-                                    computerFilter.ComputerName = computerFilter.ComputerName.Substring(0, computerFilter.ComputerName.IndexOf("."));
+                                    computerFilter.ComputerName = computerFilter.ComputerName.Split('.')[0];
                                     if (MainForm.credentials.Where(computerFilter.MatchesComputer).Count() > 0)
                                     {
                                         LogonCredentials credential = MainForm.credentials.Where(computerFilter.MatchesComputerFirst).First();
@@ -455,7 +455,7 @@ public sealed partial class MainForm : Form
                         if (server.Contains("."))
                         {
                             serverFilter.Server = server.Substring(server.IndexOf(".") + 1);
-                            serverFilter.Server = serverFilter.Server.Substring(0, serverFilter.Server.IndexOf("."));
+                            serverFilter.Server = serverFilter.Server.Split('.')[0];
                         }
                         if (MainForm.credentials.Where(serverFilter.MatchesServer).Count() > 0)
                         {
@@ -732,7 +732,7 @@ public sealed partial class MainForm : Form
 
     private bool MatchesCurrentServerExact(LogonCredentials credential)
     {
-        return credential.ServerName == this.currentServer;
+        return credential.ServerName.Trim().ToLower() == this.currentServer.Trim().ToLower();
     }
 
     private void SessionList_Click(object sender, EventArgs e)
@@ -763,14 +763,14 @@ public sealed partial class MainForm : Form
                 if (serverName.Contains("."))
                 {
                     search.Server = serverName.Substring(serverName.IndexOf(".") + 1);
-                    search.Server = search.Server.Substring(0, search.Server.IndexOf("."));
+                    search.Server = search.Server.Split('.')[0];
                 }
                 if (MainForm.credentials.Where(search.MatchesServer).Count() > 0)
                 {
                     LogonCredentials credential = MainForm.credentials.Where(search.MatchesServerFirst).First();
                     if (credential != null)
                     {
-                        handled = true;
+                        handled = credential.UserName.Contains("\\");
                         string domain = search.Server;
                         string userName = string.Empty;
                         if (credential.UserName.Contains("\\"))
@@ -781,7 +781,7 @@ public sealed partial class MainForm : Form
                                 IntPtr serverHandle = NativeMethods.WTSOpenServer(serverName);
                                 try
                                 {
-                                    bool succeeded = NativeMethods.WTSDisconnectSession(serverHandle, sessionId, false);
+                                    bool succeeded = NativeMethods.WTSLogoffSession(serverHandle, sessionId, false);
                                     uint errorCode = NativeMethods.GetLastError();
                                     if (succeeded)
                                     {
@@ -808,7 +808,7 @@ public sealed partial class MainForm : Form
                     IntPtr serverHandle = NativeMethods.WTSOpenServer(serverName);
                     try
                     {
-                        bool succeeded = NativeMethods.WTSDisconnectSession(serverHandle, sessionId, false);
+                        bool succeeded = NativeMethods.WTSLogoffSession(serverHandle, sessionId, false);
                         uint errorCode = NativeMethods.GetLastError();
                         if (succeeded)
                         {
@@ -848,14 +848,14 @@ public sealed partial class MainForm : Form
                 if (serverName.Contains("."))
                 {
                     domainFilter.Domain = serverName.Substring(serverName.IndexOf(".") + 1);
-                    domainFilter.Domain = domainFilter.Domain.Substring(0, domainFilter.Domain.IndexOf("."));
+                    domainFilter.Domain = domainFilter.Domain.Split('.')[0];
                 }
                 if (MainForm.credentials.Where(domainFilter.MatchesDomain).Count() > 0)
                 {
                     LogonCredentials credential = MainForm.credentials.Where(domainFilter.MatchesDomainPrimary).First();
                     if (credential != null)
                     {
-                        handled = true;
+                        handled = credential.UserName.Contains("\\");
                         string domain = domainFilter.Domain;
                         string userName = string.Empty;
                         if (credential.UserName.Contains("\\"))
@@ -866,7 +866,7 @@ public sealed partial class MainForm : Form
                                 IntPtr serverHandle = NativeMethods.WTSOpenServer(serverName);
                                 try
                                 {
-                                    bool succeeded = NativeMethods.WTSLogoffSession(serverHandle, sessionId, false);
+                                    bool succeeded = NativeMethods.WTSDisconnectSession(serverHandle, sessionId, false);
                                     if (succeeded)
                                     {
                                         WriteLog(string.Format("Target user {0} session in server {1} has been disconnected successfully.", sessionName, serverName));
@@ -893,7 +893,7 @@ public sealed partial class MainForm : Form
                     IntPtr serverHandle = NativeMethods.WTSOpenServer(serverName);
                     try
                     {
-                        bool succeeded = NativeMethods.WTSLogoffSession(serverHandle, sessionId, false);
+                        bool succeeded = NativeMethods.WTSDisconnectSession(serverHandle, sessionId, false);
                         if (succeeded)
                         {
                             WriteLog(string.Format("Target user {0} session in server {1} has been disconnected successfully.", sessionName, serverName));
@@ -1110,7 +1110,7 @@ public sealed partial class MainForm : Form
                         FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Environment.SystemDirectory + "\\mstsc.exe");
                         if (versionInfo.FileBuildPart >= 7601)
                         {
-                            arguments = string.Format("/v:{0} /shadow:{1} /CONTROL", serverName, sessionName, sessionId);
+                            arguments = string.Format("/v:{0} /shadow:{2} /CONTROL", serverName, sessionName, sessionId);
                         }
                     }
                     userNameFilter.UserName = string.Empty;
@@ -1118,13 +1118,13 @@ public sealed partial class MainForm : Form
                     if (serverName.Contains("."))
                     {
                         userNameFilter.UserName = serverName.Substring(serverName.IndexOf(".") + 1);
-                        userNameFilter.UserName = userNameFilter.UserName.Substring(0, userNameFilter.UserName.IndexOf("."));
+                        userNameFilter.UserName = userNameFilter.UserName.Split('.')[0];
                         if (MainForm.credentials.Where(userNameFilter.MatchesUserAny).Count() > 0)
                         {
                             LogonCredentials credential = MainForm.credentials.Where(userNameFilter.MatchesUser).First();
                             if (credential != null)
                             {
-                                started = true;
+                                started = credential.UserName.Contains("\\");
                                 if (credential.UserName.Contains("\\"))
                                 {
                                     try

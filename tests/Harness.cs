@@ -35,12 +35,14 @@ internal static class Harness
         timer.Interval = 50;
         timer.Tick += new EventHandler(AnswerDialogs);
         timer.Start();
+        System.Net.IWebProxy proxy = System.Net.WebRequest.DefaultWebProxy;
         foreach (MethodInfo test in typeof(Jobs).GetMethods(BindingFlags.Public | BindingFlags.Static))
         {
             File.Copy(Environment.GetEnvironmentVariable("RDS_DATA_FILE"), Data, true);
             File.Delete(Data + ".messages");
             Environment.SetEnvironmentVariable("RDS_CREDENTIALS", null);
             Get<List<LogonCredentials>>(typeof(MainForm), "credentials").Clear();
+            System.Net.WebRequest.DefaultWebProxy = proxy;
             Dialogs.Clear();
             answers.Clear();
             try
@@ -105,6 +107,13 @@ internal static class Harness
     {
         Get<Button>(Form, button).PerformClick();
         Application.DoEvents();
+    }
+
+    // Names the emulated server with its domain (e.g. rds.contoso) and routes that name's WinRM to the stand-in.
+    internal static void Rename(string server)
+    {
+        File.WriteAllText(Data, File.ReadAllText(Data).Replace("server\tlocalhost", "server\t" + server));
+        System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("127.0.0.1", 5985);
     }
 
     internal static void Query(string server)

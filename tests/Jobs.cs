@@ -41,6 +41,9 @@ internal static class Jobs
         Harness.Check(rows.Length == 3 && rows[2].StartsWith("CONTOSO \\ alice|localhost|ALICE-PC|Alice Martin|Accounting|Active|0 days, 0 hours 3 minutes") && rows[2].EndsWith("|--|2"), "rows: {0}", string.Join(" / ", rows));
         Harness.Check(rows[0].StartsWith("CONTOSO \\ carol|localhost|CAROL-PC|Carol Diaz|Support|Disconnected|--|"), "rows: {0}", string.Join(" / ", rows));
         Harness.Check(Harness.Get<ToolStripStatusLabel>(form, "summaryLabel").Text.StartsWith("[  TOTAL FOUNDED ENTRIES  :  3 ]") && Harness.Dialogs.Count == 0, "status bar or dialogs wrong");
+        Harness.Rename("rds.contoso");
+        Harness.Query("rds.contoso");
+        Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Length == 3 && Harness.Dialogs.Count == 0, "a server named with its domain: {0}", string.Join(" / ", Harness.Dialogs));
     }
 
     public static void Query_UnknownServerIsNotAccessible()
@@ -96,7 +99,7 @@ internal static class Jobs
         Harness.Check(one == string.Join(",", buttons) && two == "sendMessageButton" && enabled() == string.Empty, "enabled {0} / {1} / {2}", one, two, enabled());
     }
 
-    public static void Shutdown_DisconnectsTheSession()
+    public static void Shutdown_LogsTheSessionOff()
     {
         MainForm form = Harness.Open();
         Harness.Query("localhost");
@@ -104,10 +107,16 @@ internal static class Jobs
         Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
         Harness.Click("shutdownButton");
         Harness.Check(Harness.Dialogs.Count == 2 && Harness.Dialogs[1] == "Termination Done .: Target users CONTOSO \\ alice session in server localhost has been terminated successfully.", "wrong dialogs");
-        Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.StartsWith("CONTOSO \\ alice|") && row.Contains("|Disconnected|")), "alice is not Disconnected");
+        Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Length == 2 && !Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.Contains("alice")), "alice is still listed");
+        Harness.Rename("rds.contoso");
+        Harness.Query("rds.contoso");
+        Harness.Select("bob");
+        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
+        Harness.Click("shutdownButton");
+        Harness.Check(Harness.Dialogs.Last() == "Termination Done .: Target users CONTOSO \\ bob session in server rds.contoso has been terminated successfully.", "a server named with its domain: {0}", Harness.Dialogs.Last());
     }
 
-    public static void Disconnect_LogsTheSessionOffAndWritesTheLog()
+    public static void Disconnect_DisconnectsTheSessionAndWritesTheLog()
     {
         MainForm form = Harness.Open();
         Harness.Query("localhost");
@@ -115,8 +124,14 @@ internal static class Jobs
         Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
         Harness.Click("disconnectButton");
         Harness.Check(Harness.Dialogs.Count == 2 && Harness.Dialogs[1] == "Termination Done.: Target user CONTOSO \\ bob session in server localhost has been disconnected successfully.", "wrong dialogs");
-        Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Length == 2 && !Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.Contains("bob")), "bob is still listed");
+        Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.StartsWith("CONTOSO \\ bob|") && row.Contains("|Disconnected|")), "bob is not Disconnected");
         Harness.Check(File.ReadAllText(Harness.Get<string>(typeof(MainForm), "logFilePath")).Contains("Target user CONTOSO \\ bob session in server localhost has been disconnected successfully."), "no log line");
+        Harness.Rename("rds.contoso");
+        Harness.Query("rds.contoso");
+        Harness.Select("alice");
+        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
+        Harness.Click("disconnectButton");
+        Harness.Check(Harness.Dialogs.Last() == "Termination Done.: Target user CONTOSO \\ alice session in server rds.contoso has been disconnected successfully.", "a server named with its domain: {0}", Harness.Dialogs.Last());
     }
 
     public static void Dashboard_ListsTheSessionsProcesses()
@@ -176,6 +191,13 @@ internal static class Jobs
         Harness.Query("localhost");
         Harness.Check(first == 3 && Harness.Get<ListView>(form, "sessionList").Items.Count == 3 && Harness.Dialogs.Count == 0, "listed {0} then {1}", first, Harness.Get<ListView>(form, "sessionList").Items.Count);
         Harness.Check(kept.Count == 1 && kept[0].ServerName == "localhost" && kept[0].UserName == "CONTOSO\\admin" && kept[0].Domain == "CONTOSO", "credentials not kept");
+        // kept for the domain, they serve a server named with it; refused later under the name in other letters, they are dropped
+        Harness.Rename("rds.contoso");
+        Harness.Query("rds.contoso");
+        int named = Harness.Get<ListView>(form, "sessionList").Items.Count;
+        File.WriteAllText(Harness.Data, File.ReadAllText(Harness.Data).Replace("Secret1", "Secret2"));
+        Harness.Query("LOCALHOST");
+        Harness.Check(named == 3 && kept.Count == 0 && Harness.Dialogs[0].StartsWith("Query Error: Queried server does not exsits or not accessible LOCALHOST"), "listed {0}, kept {1}, dialogs {2}", named, kept.Count, string.Join(" / ", Harness.Dialogs));
     }
 
     public static void Credentials_RefusedAreDropped()
