@@ -122,6 +122,15 @@ internal static class Harness
         Click("queryButton");
     }
 
+    // Queries the server, selects the user's session and presses the action, answering its prompt Yes and its message OK.
+    internal static void Confirm(string server, string user, string button)
+    {
+        Query(server);
+        Select(user);
+        Answer(Reply(DialogResult.Yes), Reply(DialogResult.OK));
+        Click(button);
+    }
+
     // Each session row as its sub-items joined by '|'.
     internal static string[] Rows(ListView list)
     {

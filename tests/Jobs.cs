@@ -102,35 +102,23 @@ internal static class Jobs
     public static void Shutdown_LogsTheSessionOff()
     {
         MainForm form = Harness.Open();
-        Harness.Query("localhost");
-        Harness.Select("alice");
-        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
-        Harness.Click("shutdownButton");
+        Harness.Confirm("localhost", "alice", "shutdownButton");
         Harness.Check(Harness.Dialogs.Count == 2 && Harness.Dialogs[1] == "Termination Done .: Target users CONTOSO \\ alice session in server localhost has been terminated successfully.", "wrong dialogs");
         Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Length == 2 && !Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.Contains("alice")), "alice is still listed");
         Harness.Rename("rds.contoso");
-        Harness.Query("rds.contoso");
-        Harness.Select("bob");
-        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
-        Harness.Click("shutdownButton");
+        Harness.Confirm("rds.contoso", "bob", "shutdownButton");
         Harness.Check(Harness.Dialogs.Last() == "Termination Done .: Target users CONTOSO \\ bob session in server rds.contoso has been terminated successfully.", "a server named with its domain: {0}", Harness.Dialogs.Last());
     }
 
     public static void Disconnect_DisconnectsTheSessionAndWritesTheLog()
     {
         MainForm form = Harness.Open();
-        Harness.Query("localhost");
-        Harness.Select("bob");
-        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
-        Harness.Click("disconnectButton");
+        Harness.Confirm("localhost", "bob", "disconnectButton");
         Harness.Check(Harness.Dialogs.Count == 2 && Harness.Dialogs[1] == "Termination Done.: Target user CONTOSO \\ bob session in server localhost has been disconnected successfully.", "wrong dialogs");
         Harness.Check(Harness.Rows(Harness.Get<ListView>(form, "sessionList")).Any(row => row.StartsWith("CONTOSO \\ bob|") && row.Contains("|Disconnected|")), "bob is not Disconnected");
         Harness.Check(File.ReadAllText(Harness.Get<string>(typeof(MainForm), "logFilePath")).Contains("Target user CONTOSO \\ bob session in server localhost has been disconnected successfully."), "no log line");
         Harness.Rename("rds.contoso");
-        Harness.Query("rds.contoso");
-        Harness.Select("alice");
-        Harness.Answer(Harness.Reply(DialogResult.Yes), Harness.Reply(DialogResult.OK));
-        Harness.Click("disconnectButton");
+        Harness.Confirm("rds.contoso", "alice", "disconnectButton");
         Harness.Check(Harness.Dialogs.Last() == "Termination Done.: Target user CONTOSO \\ alice session in server rds.contoso has been disconnected successfully.", "a server named with its domain: {0}", Harness.Dialogs.Last());
     }
 
