@@ -1284,7 +1284,7 @@ public sealed partial class MainForm : Form
         // queryButton
         // 
         this.queryButton.Location = new System.Drawing.Point(239, 19);
-        this.queryButton.Name = "ds";
+        this.queryButton.Name = "queryButton";
         this.queryButton.Size = new System.Drawing.Size(115, 23);
         this.queryButton.TabIndex = 0;
         this.queryButton.Text = "Query";
@@ -1312,7 +1312,7 @@ public sealed partial class MainForm : Form
         this.sessionList.GridLines = true;
         this.sessionList.HideSelection = false;
         this.sessionList.Location = new System.Drawing.Point(12, 85);
-        this.sessionList.Name = "dt";
+        this.sessionList.Name = "sessionList";
         this.sessionList.Size = new System.Drawing.Size(974, 494);
         this.sessionList.TabIndex = 1;
         this.sessionList.UseCompatibleStateImageBehavior = false;
@@ -1385,10 +1385,10 @@ public sealed partial class MainForm : Form
         // hiddenButton
         // 
         this.hiddenButton.Location = new System.Drawing.Point(920, 27);
-        this.hiddenButton.Name = "dw";
+        this.hiddenButton.Name = "hiddenButton";
         this.hiddenButton.Size = new System.Drawing.Size(10, 23);
         this.hiddenButton.TabIndex = 2;
-        this.hiddenButton.Text = "dw";
+        this.hiddenButton.Text = "hiddenButton";
         this.hiddenButton.UseVisualStyleBackColor = true;
         this.hiddenButton.Visible = false;
         this.hiddenButton.Click += new System.EventHandler(this.HiddenButton_Click);
@@ -1401,29 +1401,29 @@ public sealed partial class MainForm : Form
         this.statusLabel,
         this.summaryLabel});
         this.statusStrip.Location = new System.Drawing.Point(0, 582);
-        this.statusStrip.Name = "dx";
+        this.statusStrip.Name = "statusStrip";
         this.statusStrip.Size = new System.Drawing.Size(998, 22);
         this.statusStrip.TabIndex = 3;
         // 
         // progressBar
         // 
-        this.progressBar.Name = "dy";
+        this.progressBar.Name = "progressBar";
         this.progressBar.Size = new System.Drawing.Size(100, 16);
         // 
         // statusLabel
         // 
-        this.statusLabel.Name = "dz";
+        this.statusLabel.Name = "statusLabel";
         this.statusLabel.Size = new System.Drawing.Size(0, 17);
         // 
         // summaryLabel
         // 
-        this.summaryLabel.Name = "ea";
+        this.summaryLabel.Name = "summaryLabel";
         this.summaryLabel.Size = new System.Drawing.Size(0, 17);
         // 
         // shutdownButton
         // 
         this.shutdownButton.Location = new System.Drawing.Point(336, 19);
-        this.shutdownButton.Name = "eb";
+        this.shutdownButton.Name = "shutdownButton";
         this.shutdownButton.Size = new System.Drawing.Size(92, 23);
         this.shutdownButton.TabIndex = 4;
         this.shutdownButton.Text = "Shutdown";
@@ -1435,7 +1435,7 @@ public sealed partial class MainForm : Form
         // disconnectButton
         // 
         this.disconnectButton.Location = new System.Drawing.Point(226, 19);
-        this.disconnectButton.Name = "ec";
+        this.disconnectButton.Name = "disconnectButton";
         this.disconnectButton.Size = new System.Drawing.Size(92, 23);
         this.disconnectButton.TabIndex = 5;
         this.disconnectButton.Text = "Disconnect";
@@ -1447,7 +1447,7 @@ public sealed partial class MainForm : Form
         // dashboardButton
         // 
         this.dashboardButton.Location = new System.Drawing.Point(113, 19);
-        this.dashboardButton.Name = "eg";
+        this.dashboardButton.Name = "dashboardButton";
         this.dashboardButton.Size = new System.Drawing.Size(92, 23);
         this.dashboardButton.TabIndex = 7;
         this.dashboardButton.Text = "Dashboard";
@@ -1470,7 +1470,7 @@ public sealed partial class MainForm : Form
         // 
         this.credentialsMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
         this.credentialsTextBox});
-        this.credentialsMenuItem.Name = "en";
+        this.credentialsMenuItem.Name = "credentialsMenuItem";
         this.credentialsMenuItem.Size = new System.Drawing.Size(204, 20);
         this.credentialsMenuItem.Text = "Alternate Credentials";
         this.credentialsMenuItem.Visible = false;
@@ -1481,7 +1481,7 @@ public sealed partial class MainForm : Form
         // 
         this.credentialsTextBox.AutoCompleteMode = System.Windows.Forms.AutoCompleteMode.Append;
         this.credentialsTextBox.AutoCompleteSource = System.Windows.Forms.AutoCompleteSource.AllSystemSources;
-        this.credentialsTextBox.Name = "eo";
+        this.credentialsTextBox.Name = "credentialsTextBox";
         this.credentialsTextBox.Size = new System.Drawing.Size(200, 23);
         this.credentialsTextBox.Text = "username@domain.example";
         this.credentialsTextBox.ToolTipText = "Enter your account with dimain suffix ( username@domain.example , user@contoso.example ,"+
@@ -1494,7 +1494,7 @@ public sealed partial class MainForm : Form
         // sendMessageButton
         // 
         this.sendMessageButton.Location = new System.Drawing.Point(446, 19);
-        this.sendMessageButton.Name = "ej";
+        this.sendMessageButton.Name = "sendMessageButton";
         this.sendMessageButton.Size = new System.Drawing.Size(85, 23);
         this.sendMessageButton.TabIndex = 9;
         this.sendMessageButton.Text = "Send Message";
@@ -1506,11 +1506,11 @@ public sealed partial class MainForm : Form
         // shadowButton
         // 
         this.shadowButton.Location = new System.Drawing.Point(16, 19);
-        this.shadowButton.Name = "ek";
+        this.shadowButton.Name = "shadowButton";
         this.shadowButton.Size = new System.Drawing.Size(75, 23);
         this.shadowButton.TabIndex = 10;
         this.shadowButton.Text = "Shadow";
-        this.toolTip.SetToolTip(this.shadowButton, resources.GetString("ek.ToolTip"));
+        this.toolTip.SetToolTip(this.shadowButton, resources.GetString("shadowButton.ToolTip"));
         this.shadowButton.UseVisualStyleBackColor = true;
         this.shadowButton.Click += new System.EventHandler(this.ShadowButton_Click);
         // 
@@ -1526,7 +1526,7 @@ public sealed partial class MainForm : Form
         this.defaultServerButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
         this.defaultServerButton.Image = Resources2.GetPrimaryBitmap();
         this.defaultServerButton.Location = new System.Drawing.Point(173, 18);
-        this.defaultServerButton.Name = "ex";
+        this.defaultServerButton.Name = "defaultServerButton";
         this.defaultServerButton.Size = new System.Drawing.Size(22, 22);
         this.defaultServerButton.TabIndex = 14;
         this.toolTip.SetToolTip(this.defaultServerButton, "Remove selected item from history");
@@ -1540,7 +1540,7 @@ public sealed partial class MainForm : Form
         this.removeServerButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
         this.removeServerButton.Image = Resources2.GetSecondaryBitmap();
         this.removeServerButton.Location = new System.Drawing.Point(201, 18);
-        this.removeServerButton.Name = "er";
+        this.removeServerButton.Name = "removeServerButton";
         this.removeServerButton.Size = new System.Drawing.Size(22, 22);
         this.removeServerButton.TabIndex = 13;
         this.toolTip.SetToolTip(this.removeServerButton, "Press this button to make new selected\r\nserver as default server at next Star");
@@ -1555,7 +1555,7 @@ public sealed partial class MainForm : Form
         // 
         this.serverComboBox.FormattingEnabled = true;
         this.serverComboBox.Location = new System.Drawing.Point(6, 19);
-        this.serverComboBox.Name = "eq";
+        this.serverComboBox.Name = "serverComboBox";
         this.serverComboBox.Size = new System.Drawing.Size(167, 21);
         this.serverComboBox.Sorted = true;
         this.serverComboBox.TabIndex = 12;
@@ -1569,7 +1569,7 @@ public sealed partial class MainForm : Form
         this.sessionsGroupBox.Controls.Add(this.shutdownButton);
         this.sessionsGroupBox.Controls.Add(this.sendMessageButton);
         this.sessionsGroupBox.Location = new System.Drawing.Point(378, 28);
-        this.sessionsGroupBox.Name = "ev";
+        this.sessionsGroupBox.Name = "sessionsGroupBox";
         this.sessionsGroupBox.Size = new System.Drawing.Size(552, 52);
         this.sessionsGroupBox.TabIndex = 14;
         this.sessionsGroupBox.TabStop = false;
@@ -1582,7 +1582,7 @@ public sealed partial class MainForm : Form
         this.serverGroupBox.Controls.Add(this.queryButton);
         this.serverGroupBox.Controls.Add(this.removeServerButton);
         this.serverGroupBox.Location = new System.Drawing.Point(12, 28);
-        this.serverGroupBox.Name = "ew";
+        this.serverGroupBox.Name = "serverGroupBox";
         this.serverGroupBox.Size = new System.Drawing.Size(360, 52);
         this.serverGroupBox.TabIndex = 15;
         this.serverGroupBox.TabStop = false;
@@ -1599,7 +1599,7 @@ public sealed partial class MainForm : Form
         this.Controls.Add(this.hiddenButton);
         this.Controls.Add(this.sessionList);
         this.MainMenuStrip = this.menuStrip;
-        this.Name = "j";
+        this.Name = "MainForm";
         this.Text = "RDSSessionManager";
         this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
         this.Load += new System.EventHandler(this.MainForm_Load);
