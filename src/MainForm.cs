@@ -1522,9 +1522,9 @@ public sealed partial class MainForm : Form
         // defaultServerButton
         // 
         this.defaultServerButton.AutoSize = true;
-        this.defaultServerButton.BackgroundImage = Resources2.GetPrimaryBitmap();
+        this.defaultServerButton.BackgroundImage = Resources.GetDefaultServerBitmap();
         this.defaultServerButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-        this.defaultServerButton.Image = Resources2.GetPrimaryBitmap();
+        this.defaultServerButton.Image = Resources.GetDefaultServerBitmap();
         this.defaultServerButton.Location = new System.Drawing.Point(173, 18);
         this.defaultServerButton.Name = "defaultServerButton";
         this.defaultServerButton.Size = new System.Drawing.Size(22, 22);
@@ -1536,9 +1536,9 @@ public sealed partial class MainForm : Form
         // removeServerButton
         // 
         this.removeServerButton.AutoSize = true;
-        this.removeServerButton.BackgroundImage = Resources2.GetSecondaryBitmap();
+        this.removeServerButton.BackgroundImage = Resources.GetRemoveServerBitmap();
         this.removeServerButton.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-        this.removeServerButton.Image = Resources2.GetSecondaryBitmap();
+        this.removeServerButton.Image = Resources.GetRemoveServerBitmap();
         this.removeServerButton.Location = new System.Drawing.Point(201, 18);
         this.removeServerButton.Name = "removeServerButton";
         this.removeServerButton.Size = new System.Drawing.Size(22, 22);

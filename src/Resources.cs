@@ -1,12 +1,12 @@
 // The buttons' art is missing from the project: both images are blank placeholders.
-internal static class Resources2
+internal static class Resources
 {
-    internal static System.Drawing.Bitmap GetPrimaryBitmap()
+    internal static System.Drawing.Bitmap GetDefaultServerBitmap()
     {
         return new System.Drawing.Bitmap(16, 16);
     }
 
-    internal static System.Drawing.Bitmap GetSecondaryBitmap()
+    internal static System.Drawing.Bitmap GetRemoveServerBitmap()
     {
         return new System.Drawing.Bitmap(16, 16);
     }
