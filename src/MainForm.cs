@@ -73,7 +73,7 @@ public sealed partial class MainForm : Form
         System.IO.Stream myStream = myAssembly.GetManifestResourceStream("RDSSessionManager.support.secure.ico");
         Icon appIcon = new Icon(myStream);
         this.Icon = appIcon;
-        ControlExtensions.SetNonPublicProperty(this.sessionList, true);
+        ControlExtensions.SetDoubleBuffered(this.sessionList, true);
     }
 
     internal static string logFilePath = System.Environment.CurrentDirectory + "\\SessionManager.log";
