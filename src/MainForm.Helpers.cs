@@ -8,53 +8,53 @@ public sealed partial class MainForm
 
     private sealed partial class HostFilter
     {
-        public bool MatchesHost(LogonCredentials credential)
+        public bool MatchesDomain(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Host);
+            return DomainMatches(credential, this.Domain);
         }
 
-        public bool MatchesHostFirst(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Host);
+            return DomainMatches(credential, this.Domain);
         }
     }
 
     private sealed partial class ComputerFilter
     {
-        public bool MatchesComputer(LogonCredentials credential)
+        public bool MatchesDomain(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.ComputerName);
+            return DomainMatches(credential, this.Domain);
         }
 
-        public bool MatchesComputerFirst(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.ComputerName);
+            return DomainMatches(credential, this.Domain);
         }
     }
 
     private sealed partial class ServerFilter
     {
-        public bool MatchesServer(LogonCredentials credential)
+        public bool MatchesDomain(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Server);
+            return DomainMatches(credential, this.Domain);
         }
 
-        public bool MatchesServerFirst(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Server);
+            return DomainMatches(credential, this.Domain);
         }
     }
 
     private sealed partial class ServerSearch
     {
-        public bool MatchesServer(LogonCredentials credential)
+        public bool MatchesDomain(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Server);
+            return DomainMatches(credential, this.Domain);
         }
 
-        public bool MatchesServerFirst(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
-            return DomainMatches(credential, this.Server);
+            return DomainMatches(credential, this.Domain);
         }
     }
 

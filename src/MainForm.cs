@@ -105,15 +105,15 @@ public sealed partial class MainForm : Form
                 if (MainForm.credentials.Count > 0)
                 {
                     HostFilter hostFilter = new HostFilter();
-                    hostFilter.Host = this.currentServer;
+                    hostFilter.Domain = this.currentServer;
                     if (this.currentServer.Contains("."))
                     {
-                        hostFilter.Host = this.currentServer.Substring(this.currentServer.IndexOf(".") + 1);
-                        hostFilter.Host = hostFilter.Host.Split('.')[0];
+                        hostFilter.Domain = this.currentServer.Substring(this.currentServer.IndexOf(".") + 1);
+                        hostFilter.Domain = hostFilter.Domain.Split('.')[0];
                     }
-                    if (MainForm.credentials.Where(hostFilter.MatchesHost).Count() > 0)
+                    if (MainForm.credentials.Where(hostFilter.MatchesDomain).Count() > 0)
                     {
-                        LogonCredentials credential = MainForm.credentials.Where(hostFilter.MatchesHostFirst).First();
+                        LogonCredentials credential = MainForm.credentials.Where(hostFilter.MatchesDomainFirst).First();
                         if (credential != null)
                         {
                             scope.Options.Username = credential.UserName;
@@ -123,7 +123,7 @@ public sealed partial class MainForm : Form
                             {
                                 userName = credential.UserName.Substring(credential.UserName.IndexOf("\\") + 1);
                             }
-                            if (Impersonation.ImpersonateUser(userName, hostFilter.Host, Impersonation.SecureStringToString(credential.Password), (credential.UserName)))
+                            if (Impersonation.ImpersonateUser(userName, hostFilter.Domain, Impersonation.SecureStringToString(credential.Password), (credential.UserName)))
                             {
                                 impersonated = true;
                                 wsSession = new WsManSession(this.currentServer, credential.UserName, (Impersonation.SecureStringToString(credential.Password)));
@@ -231,15 +231,15 @@ public sealed partial class MainForm : Form
                                 if (server.Contains("."))
                                 {
                                     ComputerFilter computerFilter = new ComputerFilter();
-                                    computerFilter.ComputerName = server.Substring(server.IndexOf(".") + 1);
-                                    computerFilter.ComputerName = computerFilter.ComputerName.Split('.')[0];
-                                    if (MainForm.credentials.Where(computerFilter.MatchesComputer).Count() > 0)
+                                    computerFilter.Domain = server.Substring(server.IndexOf(".") + 1);
+                                    computerFilter.Domain = computerFilter.Domain.Split('.')[0];
+                                    if (MainForm.credentials.Where(computerFilter.MatchesDomain).Count() > 0)
                                     {
-                                        LogonCredentials credential = MainForm.credentials.Where(computerFilter.MatchesComputerFirst).First();
+                                        LogonCredentials credential = MainForm.credentials.Where(computerFilter.MatchesDomainFirst).First();
                                         if (credential != null)
                                         {
                                             revertNeeded = true;
-                                            string domain = computerFilter.ComputerName;
+                                            string domain = computerFilter.Domain;
                                             string userName = string.Empty;
                                             if (credential.UserName.Contains("\\"))
                                             {
@@ -451,19 +451,19 @@ public sealed partial class MainForm : Form
                     {
                         string server = this.currentServer;
                         ServerFilter serverFilter = new ServerFilter();
-                        serverFilter.Server = server;
+                        serverFilter.Domain = server;
                         if (server.Contains("."))
                         {
-                            serverFilter.Server = server.Substring(server.IndexOf(".") + 1);
-                            serverFilter.Server = serverFilter.Server.Split('.')[0];
+                            serverFilter.Domain = server.Substring(server.IndexOf(".") + 1);
+                            serverFilter.Domain = serverFilter.Domain.Split('.')[0];
                         }
-                        if (MainForm.credentials.Where(serverFilter.MatchesServer).Count() > 0)
+                        if (MainForm.credentials.Where(serverFilter.MatchesDomain).Count() > 0)
                         {
-                            LogonCredentials credential = MainForm.credentials.Where(serverFilter.MatchesServerFirst).First();
+                            LogonCredentials credential = MainForm.credentials.Where(serverFilter.MatchesDomainFirst).First();
                             if (credential != null)
                             {
                                 revertNeeded = true;
-                                string domain = serverFilter.Server;
+                                string domain = serverFilter.Domain;
                                 string userName = string.Empty;
                                 if (credential.UserName.Contains("\\"))
                                 {
@@ -758,20 +758,20 @@ public sealed partial class MainForm : Form
             if (answer == DialogResult.Yes)
             {
                 ServerSearch search = new ServerSearch();
-                search.Server = serverName;
+                search.Domain = serverName;
                 bool handled = false;
                 if (serverName.Contains("."))
                 {
-                    search.Server = serverName.Substring(serverName.IndexOf(".") + 1);
-                    search.Server = search.Server.Split('.')[0];
+                    search.Domain = serverName.Substring(serverName.IndexOf(".") + 1);
+                    search.Domain = search.Domain.Split('.')[0];
                 }
-                if (MainForm.credentials.Where(search.MatchesServer).Count() > 0)
+                if (MainForm.credentials.Where(search.MatchesDomain).Count() > 0)
                 {
-                    LogonCredentials credential = MainForm.credentials.Where(search.MatchesServerFirst).First();
+                    LogonCredentials credential = MainForm.credentials.Where(search.MatchesDomainFirst).First();
                     if (credential != null)
                     {
                         handled = credential.UserName.Contains("\\");
-                        string domain = search.Server;
+                        string domain = search.Domain;
                         string userName = string.Empty;
                         if (credential.UserName.Contains("\\"))
                         {
@@ -852,7 +852,7 @@ public sealed partial class MainForm : Form
                 }
                 if (MainForm.credentials.Where(domainFilter.MatchesDomain).Count() > 0)
                 {
-                    LogonCredentials credential = MainForm.credentials.Where(domainFilter.MatchesDomainPrimary).First();
+                    LogonCredentials credential = MainForm.credentials.Where(domainFilter.MatchesDomainFirst).First();
                     if (credential != null)
                     {
                         handled = credential.UserName.Contains("\\");
@@ -1102,7 +1102,7 @@ public sealed partial class MainForm : Form
                 DialogResult answer = System.Windows.Forms.MessageBox.Show(string.Format("Are you sure you want to 'SHADOW' {0} session in server {1} ?", sessionName, serverName), "Shadow ?", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                 if (answer == DialogResult.Yes && System.IO.File.Exists(System.Environment.SystemDirectory + "\\mstsc.exe"))
                 {
-                    UserNameFilter userNameFilter = new UserNameFilter();
+                    ShadowFilter shadowFilter = new ShadowFilter();
                     string arguments = string.Format("/v:{0} /CONTROL", serverName);
                     Version osVersion = System.Environment.OSVersion.Version;
                     if (osVersion.Major == 6 && osVersion.Minor < 2)
@@ -1113,15 +1113,15 @@ public sealed partial class MainForm : Form
                             arguments = string.Format("/v:{0} /shadow:{2} /CONTROL", serverName, sessionName, sessionId);
                         }
                     }
-                    userNameFilter.UserName = string.Empty;
+                    shadowFilter.Domain = string.Empty;
                     bool started = false;
                     if (serverName.Contains("."))
                     {
-                        userNameFilter.UserName = serverName.Substring(serverName.IndexOf(".") + 1);
-                        userNameFilter.UserName = userNameFilter.UserName.Split('.')[0];
-                        if (MainForm.credentials.Where(userNameFilter.MatchesUserAny).Count() > 0)
+                        shadowFilter.Domain = serverName.Substring(serverName.IndexOf(".") + 1);
+                        shadowFilter.Domain = shadowFilter.Domain.Split('.')[0];
+                        if (MainForm.credentials.Where(shadowFilter.MatchesDomain).Count() > 0)
                         {
-                            LogonCredentials credential = MainForm.credentials.Where(userNameFilter.MatchesUser).First();
+                            LogonCredentials credential = MainForm.credentials.Where(shadowFilter.MatchesDomainFirst).First();
                             if (credential != null)
                             {
                                 started = credential.UserName.Contains("\\");
@@ -1625,35 +1625,35 @@ public sealed partial class MainForm : Form
             return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
         }
 
-        public bool MatchesDomainPrimary(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
             return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
         }
     }
 
-    private sealed class UserNameFilter
+    private sealed class ShadowFilter
     {
-        public string UserName;
+        public string Domain;
 
-        public bool MatchesUserAny(LogonCredentials credential)
+        public bool MatchesDomain(LogonCredentials credential)
         {
-            return credential.Domain.Trim().ToLower() == this.UserName.Trim().ToLower();
+            return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
         }
 
-        public bool MatchesUser(LogonCredentials credential)
+        public bool MatchesDomainFirst(LogonCredentials credential)
         {
-            return credential.Domain.Trim().ToLower() == this.UserName.Trim().ToLower();
+            return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
         }
     }
 
     private sealed partial class HostFilter
     {
-        public string Host;
+        public string Domain;
     }
 
     private sealed partial class ComputerFilter
     {
-        public string ComputerName;
+        public string Domain;
     }
 
     private sealed partial class ScanState
@@ -1671,7 +1671,7 @@ public sealed partial class MainForm : Form
 
     private sealed partial class ServerFilter
     {
-        public string Server;
+        public string Domain;
     }
 
     private sealed partial class WmiQueryState
@@ -1695,6 +1695,6 @@ public sealed partial class MainForm : Form
 
     private sealed partial class ServerSearch
     {
-        public string Server;
+        public string Domain;
     }
 }
