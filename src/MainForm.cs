@@ -61,7 +61,7 @@ public sealed partial class MainForm : Form
     {
         InitializeComponent();
         this.columnSorter = new ColumnSorter();
-        this.sessionList.ListViewItemSorter = (System.Collections.IComparer)this.columnSorter;
+        this.sessionList.ListViewItemSorter = this.columnSorter;
 
         this.shutdownButton.Enabled = false;
         this.dashboardButton.Enabled = false;
@@ -187,8 +187,7 @@ public sealed partial class MainForm : Form
                         string password = passwordBuffer.ToString();
                         for (int index = 0; index < password.Length; index++)
                         {
-                            Char character = password[index];
-                            securePassword.AppendChar(character);
+                            securePassword.AppendChar(password[index]);
                         }
                         newCredential.UserName = userBuffer.ToString();
                         newCredential.ServerName = this.currentServer;
@@ -198,9 +197,8 @@ public sealed partial class MainForm : Form
                         if (newCredential.UserName.Contains("\\"))
                         {
                             userName = newCredential.UserName.Substring(newCredential.UserName.IndexOf("\\") + 1);
-                            string domainPart = newCredential.UserName.Replace(userName, string.Empty).Replace("\\", string.Empty);
-                            domainName = domainPart;
-                            newCredential.Domain = domainPart;
+                            domainName = newCredential.UserName.Replace(userName, string.Empty).Replace("\\", string.Empty);
+                            newCredential.Domain = domainName;
                         }
                         if (Impersonation.ImpersonateUser(userName, domainName, Impersonation.SecureStringToString(newCredential.Password), (newCredential.UserName)))
                         {
@@ -347,8 +345,7 @@ public sealed partial class MainForm : Form
                             string password = passwordBuffer.ToString();
                             for (int index = 0; index < password.Length; index++)
                             {
-                                Char character = password[index];
-                                securePassword.AppendChar(character);
+                                securePassword.AppendChar(password[index]);
                             }
                             newCredential.UserName = userBuffer.ToString();
                             newCredential.ServerName = this.currentServer;
@@ -358,8 +355,7 @@ public sealed partial class MainForm : Form
                             if (newCredential.UserName.Contains("\\"))
                             {
                                 userName = newCredential.UserName.Substring(newCredential.UserName.IndexOf("\\") + 1);
-                                string domainPart = newCredential.UserName.Replace(userName, string.Empty).Replace("\\", string.Empty);
-                                domainName = domainPart;
+                                domainName = newCredential.UserName.Replace(userName, string.Empty).Replace("\\", string.Empty);
                             }
                             if (Impersonation.ImpersonateUser(userName, domainName, Impersonation.SecureStringToString(newCredential.Password), (newCredential.UserName)))
                             {
@@ -367,7 +363,7 @@ public sealed partial class MainForm : Form
                             }
                             if (domainBuffer.Length == 0)
                             {
-                                if (newCredential.UserName.Contains("\\") && newCredential.UserName.Contains("\\"))
+                                if (newCredential.UserName.Contains("\\"))
                                 {
                                     string domainPrefix = newCredential.UserName.Substring(0, newCredential.UserName.IndexOf("\\"));
                                     newCredential.Domain = domainPrefix;
@@ -671,7 +667,7 @@ public sealed partial class MainForm : Form
                             builder.Item.SubItems.Add("--");
                         }
                         builder.Item.SubItems.Add(session.SessionId.ToString());
-                        this.BeginInvoke((System.Delegate)new System.Action(builder.AddItem));
+                        this.BeginInvoke(new System.Action(builder.AddItem));
                     }
                     NativeMethods.WTSFreeMemory(userPtr);
                     NativeMethods.WTSFreeMemory(domainPtr);
@@ -790,7 +786,7 @@ public sealed partial class MainForm : Form
                                     }
                                     else
                                     {
-                                        string errorMessage = new System.ComponentModel.Win32Exception(((int)(errorCode))).Message;
+                                        string errorMessage = new System.ComponentModel.Win32Exception((int)errorCode).Message;
                                         System.Windows.Forms.MessageBox.Show(string.Format("Termination failed for {0}  session in server {1} : {2}", sessionName, serverName, errorMessage), "Termination Done .", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                                     }
                                 }
@@ -817,7 +813,7 @@ public sealed partial class MainForm : Form
                         }
                         else
                         {
-                            string errorMessage = new System.ComponentModel.Win32Exception(((int)(errorCode))).Message;
+                            string errorMessage = new System.ComponentModel.Win32Exception((int)errorCode).Message;
                             System.Windows.Forms.MessageBox.Show(string.Format("Termination failed for {0}  session in server {1} : {2}", sessionName, serverName, errorMessage), "Termination Done .", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                         }
                     }
@@ -918,22 +914,17 @@ public sealed partial class MainForm : Form
 
     internal static void WriteLog(string message)
     {
-        StreamWriter writer;
-        Random random;
-        int delay;
         try
         {
-            using (writer = new StreamWriter(logFilePath, true))
+            using (StreamWriter writer = new StreamWriter(logFilePath, true))
             {
                 writer.WriteLine(string.Format("{0} {1}", System.DateTime.Now, message));
             }
         }
         catch (System.Exception)
         {
-            random = new System.Random();
-            delay = random.Next(100, 1000);
-            System.Threading.Thread.Sleep(delay);
-            using (writer = new StreamWriter(logFilePath, true))
+            System.Threading.Thread.Sleep(new System.Random().Next(100, 1000));
+            using (StreamWriter writer = new StreamWriter(logFilePath, true))
             {
                 writer.WriteLine(message);
             }
@@ -964,8 +955,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            MainForm form = this;
-            form.currentServer = RDSSessionManager.Properties.Settings.Default["RDPManager_server"].ToString();
+            this.currentServer = RDSSessionManager.Properties.Settings.Default["RDPManager_server"].ToString();
             if (!string.IsNullOrEmpty(currentServer))
             {
                 int index = this.serverComboBox.Items.Add(this.currentServer);
@@ -977,10 +967,9 @@ public sealed partial class MainForm : Form
             {
                 ','
             }, System.StringSplitOptions.RemoveEmptyEntries);
-            string[] items = entries;
-            for (int position = 0; position < items.Length; position++)
+            for (int position = 0; position < entries.Length; position++)
             {
-                string entry = items[position];
+                string entry = entries[position];
                 if (!serverComboBox.Items.Contains(entry))
                 {
                     this.serverComboBox.Items.Add(entry);
@@ -1030,7 +1019,7 @@ public sealed partial class MainForm : Form
         {
             foreach (ListViewItem item in selected)
             {
-                if (item.SubItems[5].Text.ToString().ToLower() == "active")
+                if (item.SubItems[5].Text.ToLower() == "active")
                 {
                     string sessionName = item.SubItems[0].Text;
                     string serverName = item.SubItems[1].Text;
