@@ -511,16 +511,16 @@ public sealed partial class MainForm : Form
 
     public static bool IsMemberServer()
     {
-        NativeMethods.MachineRole role = NativeMethods.MachineRole.NetSetupUnknownStatus;
+        NativeMethods.JoinStatus status = NativeMethods.JoinStatus.NetSetupUnknownStatus;
         IntPtr buffer = IntPtr.Zero;
-        int result = NativeMethods.NetGetJoinInformation(null, out buffer, out role);
+        int result = NativeMethods.NetGetJoinInformation(null, out buffer, out status);
         if (buffer != IntPtr.Zero)
         {
             NativeMethods.NetApiBufferFree(buffer);
         }
         if (result == 0)
         {
-            if (role == NativeMethods.MachineRole.NetSetupDomainName)
+            if (status == NativeMethods.JoinStatus.NetSetupDomainName)
             {
                 return true;
             }

@@ -4,7 +4,7 @@ using System.Text;
 
 internal static class NativeMethods
 {
-    internal enum MachineRole
+    internal enum JoinStatus
     {
         NetSetupUnknownStatus = 0,
         NetSetupUnjoined,
@@ -105,7 +105,7 @@ internal static class NativeMethods
     internal static extern bool CredUnPackAuthenticationBuffer(int flags, IntPtr buffer, uint size, StringBuilder userName, ref int userLength, StringBuilder domainName, ref int domainLength, StringBuilder password, ref int passwordLength);
 
     [DllImport("netapi32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-    internal static extern int NetGetJoinInformation(string server, out IntPtr domainName, out MachineRole status);
+    internal static extern int NetGetJoinInformation(string server, out IntPtr domainName, out JoinStatus status);
 
     [DllImport("netapi32.dll", SetLastError = true)]
     internal static extern int NetApiBufferFree(IntPtr buffer);
