@@ -941,8 +941,8 @@ public sealed partial class MainForm : Form
             string sessionName = selected[0].SubItems[0].Text;
             string serverName = selected[0].SubItems[1].Text;
             int sessionId = int.Parse(selected[0].SubItems[lastIndex].Text);
-            LookupForm lookupForm = new LookupForm(sessionName, serverName, sessionId);
-            lookupForm.ShowDialog();
+            DashboardForm dashboardForm = new DashboardForm(sessionName, serverName, sessionId);
+            dashboardForm.ShowDialog();
         }
         else
         {
@@ -1033,8 +1033,8 @@ public sealed partial class MainForm : Form
             }
             if (reportItems.Count > 0)
             {
-                ResultsForm resultsForm = new ResultsForm(reportItems);
-                resultsForm.ShowDialog();
+                SendMessageForm sendMessageForm = new SendMessageForm(reportItems);
+                sendMessageForm.ShowDialog();
             }
             else
             {

@@ -2,11 +2,11 @@ using System;
 using System.Windows.Forms;
 
 // The Dashboard: the processes of one session on one server.
-public sealed class LookupForm : Form
+public sealed class DashboardForm : Form
 {
     private ListView processList;
 
-    public LookupForm(string sessionName, string serverName, int sessionId)
+    public DashboardForm(string sessionName, string serverName, int sessionId)
     {
         this.processList = new System.Windows.Forms.ListView();
         this.processList.Dock = System.Windows.Forms.DockStyle.Fill;

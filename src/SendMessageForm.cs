@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 // Send Message: the target sessions, the message and each session's result.
-public sealed class ResultsForm : Form
+public sealed class SendMessageForm : Form
 {
     private ListView targetList;
     private TextBox messageTextBox;
     private Button sendButton;
 
-    public ResultsForm(List<ListViewItem> items)
+    public SendMessageForm(List<ListViewItem> items)
     {
         this.targetList = new System.Windows.Forms.ListView();
         this.targetList.Dock = System.Windows.Forms.DockStyle.Fill;
