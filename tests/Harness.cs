@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
-// Runs each test of Jobs on a fresh MainForm and a fresh copy of the stand-in data (start.sh sets them up),
+// Runs each test of MainFormTests on a fresh MainForm and a fresh copy of the stand-in data (start.sh sets them up),
 // answering the modal dialogs that the program opens from a WinForms timer, as a user would.
 internal static class Harness
 {
@@ -36,7 +36,7 @@ internal static class Harness
         timer.Tick += new EventHandler(AnswerDialogs);
         timer.Start();
         System.Net.IWebProxy proxy = System.Net.WebRequest.DefaultWebProxy;
-        foreach (MethodInfo test in typeof(Jobs).GetMethods(BindingFlags.Public | BindingFlags.Static))
+        foreach (MethodInfo test in typeof(MainFormTests).GetMethods(BindingFlags.Public | BindingFlags.Static))
         {
             File.Copy(Environment.GetEnvironmentVariable("RDS_DATA_FILE"), Data, true);
             File.Delete(Data + ".messages");

@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-// One test a job of RDSSessionManager, run through MainForm as a user would, against the stand-ins.
-internal static class Jobs
+// The tests of what RDSSessionManager does, each run through MainForm as a user would, against the stand-ins.
+internal static class MainFormTests
 {
     public static void Start_ShowsIconImagesTooltipsAndSavedServers()
     {
