@@ -1,63 +1,6 @@
 // The members of MainForm's nested helpers.
 public sealed partial class MainForm
 {
-    private static bool DomainMatches(LogonCredentials credential, string value)
-    {
-        return credential.Domain.Trim().ToLower() == value.Trim().ToLower();
-    }
-
-    private sealed partial class HostFilter
-    {
-        public bool MatchesDomain(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-
-        public bool MatchesDomainFirst(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-    }
-
-    private sealed partial class ComputerFilter
-    {
-        public bool MatchesDomain(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-
-        public bool MatchesDomainFirst(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-    }
-
-    private sealed partial class ServerFilter
-    {
-        public bool MatchesDomain(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-
-        public bool MatchesDomainFirst(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-    }
-
-    private sealed partial class ServerSearch
-    {
-        public bool MatchesDomain(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-
-        public bool MatchesDomainFirst(LogonCredentials credential)
-        {
-            return DomainMatches(credential, this.Domain);
-        }
-    }
-
     private sealed partial class ListItemBuilder
     {
         public void AddItem()

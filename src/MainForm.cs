@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
                 scope.Options.Authentication = System.Management.AuthenticationLevel.PacketPrivacy;
                 if (MainForm.credentials.Count > 0)
                 {
-                    HostFilter hostFilter = new HostFilter();
+                    DomainFilter hostFilter = new DomainFilter();
                     hostFilter.Domain = this.currentServer;
                     if (this.currentServer.Contains("."))
                     {
@@ -228,7 +228,7 @@ public sealed partial class MainForm : Form
                                 string server = this.currentServer;
                                 if (server.Contains("."))
                                 {
-                                    ComputerFilter computerFilter = new ComputerFilter();
+                                    DomainFilter computerFilter = new DomainFilter();
                                     computerFilter.Domain = server.Substring(server.IndexOf(".") + 1);
                                     computerFilter.Domain = computerFilter.Domain.Split('.')[0];
                                     if (MainForm.credentials.Where(computerFilter.MatchesDomain).Count() > 0)
@@ -446,7 +446,7 @@ public sealed partial class MainForm : Form
                     if (!impersonated)
                     {
                         string server = this.currentServer;
-                        ServerFilter serverFilter = new ServerFilter();
+                        DomainFilter serverFilter = new DomainFilter();
                         serverFilter.Domain = server;
                         if (server.Contains("."))
                         {
@@ -753,7 +753,7 @@ public sealed partial class MainForm : Form
             DialogResult answer = System.Windows.Forms.MessageBox.Show(string.Format("Are you sure you want to 'CONNECT' into {0} session in {1} server ?", sessionName, serverName), "Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
             if (answer == DialogResult.Yes)
             {
-                ServerSearch search = new ServerSearch();
+                DomainFilter search = new DomainFilter();
                 search.Domain = serverName;
                 bool handled = false;
                 if (serverName.Contains("."))
@@ -1091,7 +1091,7 @@ public sealed partial class MainForm : Form
                 DialogResult answer = System.Windows.Forms.MessageBox.Show(string.Format("Are you sure you want to 'SHADOW' {0} session in server {1} ?", sessionName, serverName), "Shadow ?", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                 if (answer == DialogResult.Yes && System.IO.File.Exists(System.Environment.SystemDirectory + "\\mstsc.exe"))
                 {
-                    ShadowFilter shadowFilter = new ShadowFilter();
+                    DomainFilter shadowFilter = new DomainFilter();
                     string arguments = string.Format("/v:{0} /CONTROL", serverName);
                     Version osVersion = System.Environment.OSVersion.Version;
                     if (osVersion.Major == 6 && osVersion.Minor < 2)
@@ -1620,31 +1620,6 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class ShadowFilter
-    {
-        public string Domain;
-
-        public bool MatchesDomain(LogonCredentials credential)
-        {
-            return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
-        }
-
-        public bool MatchesDomainFirst(LogonCredentials credential)
-        {
-            return credential.Domain.Trim().ToLower() == this.Domain.Trim().ToLower();
-        }
-    }
-
-    private sealed partial class HostFilter
-    {
-        public string Domain;
-    }
-
-    private sealed partial class ComputerFilter
-    {
-        public string Domain;
-    }
-
     private sealed partial class ScanState
     {
         public System.Collections.Generic.List<string> Results;
@@ -1656,11 +1631,6 @@ public sealed partial class MainForm : Form
             public ScanState Parent;
             public string Name;
         }
-    }
-
-    private sealed partial class ServerFilter
-    {
-        public string Domain;
     }
 
     private sealed partial class WmiQueryState
@@ -1680,10 +1650,5 @@ public sealed partial class MainForm : Form
     {
         public System.Windows.Forms.ListViewItem Item;
         public MainForm Owner;
-    }
-
-    private sealed partial class ServerSearch
-    {
-        public string Domain;
     }
 }
